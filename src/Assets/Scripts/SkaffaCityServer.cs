@@ -8,6 +8,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 /// <summary>
 /// Dedicated headless server for SkaffaCity multiplayer game
@@ -576,7 +577,7 @@ public class SkaffaCityServer : MonoBehaviour
         {
             if (packet.data.ContainsKey("position"))
             {
-                var posData = packet.data["position"] as Dictionary<string, object>;
+                var posData = (packet.data["position"] as JObject)?.ToObject<Dictionary<string, object>>();
                 if (posData != null)
                 {
                     player.position = new Vector3(
@@ -589,7 +590,7 @@ public class SkaffaCityServer : MonoBehaviour
             
             if (packet.data.ContainsKey("rotation"))
             {
-                var rotData = packet.data["rotation"] as Dictionary<string, object>;
+                var rotData = (packet.data["rotation"] as JObject)?.ToObject<Dictionary<string, object>>();
                 if (rotData != null)
                 {
                     player.rotation = new Vector3(
@@ -973,4 +974,47 @@ public class ServerStatus
     public int tickCount;
     public float tickRate;
     public int port;
+}
+
+/// <summary>
+/// Packet exchanged with clients over UDP (JSON)
+/// </summary>
+[Serializable]
+public class GamePacket
+{
+    public string type;
+    public string playerId;
+    public Dictionary<string, object> data;
+}
+
+/// <summary>
+/// Contents of server-config.json
+/// </summary>
+[Serializable]
+public class ServerConfig
+{
+    public MasterServerSettings masterServer;
+    public NetworkSettings network;
+    public GameSettings game;
+}
+
+[Serializable]
+public class MasterServerSettings
+{
+    public string defaultUrl;
+}
+
+[Serializable]
+public class NetworkSettings
+{
+    public float tickRate;
+    public bool? allowInsecureConnections;
+}
+
+[Serializable]
+public class GameSettings
+{
+    public int maxPlayers;
+    public string gameMode;
+    public string mapName;
 }

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// The base main menu that EnhancedMainMenuManager builds on
+/// </summary>
+public class MainMenuManager : MonoBehaviour
+{
+}
