@@ -853,6 +853,11 @@ public class SkaffaCityServer : MonoBehaviour
             request.SetRequestHeader("Content-Type", "application/json");
             request.timeout = 5;
             
+            if (allowInsecureConnections)
+            {
+                request.certificateHandler = new AcceptAllCertificatesSignedWithASpecificKeyPublicKey();
+            }
+            
             // Send unregister request (don't need to check response during shutdown)
             yield return request.SendWebRequest();
         }
