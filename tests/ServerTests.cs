@@ -68,7 +68,7 @@ public class ServerTests
             $"-port {port} -serverid cli-id -maxplayers 2 -tickrate 10 -map cli-map")
         { WorkingDirectory = folder, RedirectStandardOutput = true, Environment = { ["MASTER_SERVER_URL"] = "http://127.0.0.1:9" } };
         using var server = Process.Start(start);
-        var client = new System.Net.Sockets.UdpClient("127.0.0.1", port);
+        using var client = new System.Net.Sockets.UdpClient("127.0.0.1", port);
         client.Client.ReceiveTimeout = 1000;
         JObject welcome = null;
         ServerRun.WaitFor(() =>
