@@ -98,9 +98,15 @@ public class ServerTests
             Assert.Equal(JToken.Parse($"{{'serverId': '{run.Server.GetServerStatus().serverId}', 'tickRate': 30.0, 'maxPlayers': 2, " +
                                       "'currentPlayers': 1, 'mapName': 'SkaffaCity_Default', 'worldSize': {'x': 2000.0, 'y': 2000.0, 'z': 2000.0}}"),
                          welcome["data"], JToken.EqualityComparer);
-            Assert.Equal(2, (int)run.Join("p2").welcome["data"]["currentPlayers"]);
+            var intruder = run.Client();
+            ServerRun.Send(intruder, new { type = "PLAYER_JOIN", playerId = "p1", data = new { username = "eve" } });
+            Assert.Equal("Player ID already in use", (string)ServerRun.Next(intruder, "JOIN_REJECTED")["data"]["reason"]);
+
+            var bob = run.Client();
+            ServerRun.Send(bob, new { type = "PLAYER_JOIN", playerId = "p2", data = new { } });
+            Assert.Equal(2, (int)ServerRun.Next(bob, "WELCOME")["data"]["currentPlayers"]);
             var joined = ServerRun.Next(ann, "PLAYER_JOINED");
-            Assert.Equal(("p2", "user-p2"), ((string)joined["playerId"], (string)joined["data"]["username"]));
+            Assert.Equal(("p2", "Unknown"), ((string)joined["playerId"], (string)joined["data"]["username"]));
 
             var late = run.Client();
             ServerRun.Send(late, new { type = "PLAYER_JOIN", playerId = "p3", data = new { username = "cy" } });
@@ -153,6 +159,10 @@ public class ServerTests
         using var run = new ServerRun();
         var (ann, _) = run.Join("p1");
         var (bob, _) = run.Join("p2");
+        ServerRun.Send(ann, new { type = "PLAYER_LEAVE", playerId = "p2" });
+        ServerRun.Send(ann, new { type = "PING" });
+        ServerRun.Next(ann, "PONG");
+        Assert.Equal(2, run.Server.GetPlayerCount()); // only p2's own client makes p2 leave
         ServerRun.Send(bob, new { type = "PLAYER_LEAVE", playerId = "p2" });
         var left = ServerRun.Next(ann, "PLAYER_LEFT");
         Assert.Equal(("p2", "user-p2"), ((string)left["playerId"], (string)left["data"]["username"]));

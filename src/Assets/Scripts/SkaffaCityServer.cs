@@ -514,7 +514,18 @@ public class SkaffaCityServer : MonoBehaviour
         }
         
         string playerId = packet.playerId;
-        string username = packet.data?["username"]?.ToString() ?? "Unknown";
+        string username = packet.data?.GetValueOrDefault("username")?.ToString() ?? "Unknown";
+        
+        if (connectedPlayers.ContainsKey(playerId) && connectedPlayers[playerId].clientKey != clientKey)
+        {
+            // Player ID taken by another client
+            SendPacket(clientEndPoint, new GamePacket
+            {
+                type = "JOIN_REJECTED",
+                data = new Dictionary<string, object> { ["reason"] = "Player ID already in use" }
+            });
+            return;
+        }
         
         // Create server player
         var serverPlayer = new ServerPlayer
@@ -567,7 +578,7 @@ public class SkaffaCityServer : MonoBehaviour
     /// </summary>
     private void HandlePlayerMove(GamePacket packet, string clientKey)
     {
-        if (!connectedPlayers.ContainsKey(packet.playerId))
+        if (!connectedPlayers.ContainsKey(packet.playerId) || connectedPlayers[packet.playerId].clientKey != clientKey)
             return;
             
         var player = connectedPlayers[packet.playerId];
@@ -610,7 +621,7 @@ public class SkaffaCityServer : MonoBehaviour
     /// </summary>
     private void HandlePlayerAction(GamePacket packet, string clientKey)
     {
-        if (!connectedPlayers.ContainsKey(packet.playerId))
+        if (!connectedPlayers.ContainsKey(packet.playerId) || connectedPlayers[packet.playerId].clientKey != clientKey)
             return;
             
         connectedPlayers[packet.playerId].lastSeen = Time.realtimeSinceStartup;
@@ -636,7 +647,7 @@ public class SkaffaCityServer : MonoBehaviour
     /// </summary>
     private void HandlePlayerLeave(GamePacket packet, string clientKey)
     {
-        if (connectedPlayers.ContainsKey(packet.playerId))
+        if (connectedPlayers.ContainsKey(packet.playerId) && connectedPlayers[packet.playerId].clientKey == clientKey)
         {
             var player = connectedPlayers[packet.playerId];
             connectedPlayers.Remove(packet.playerId);
