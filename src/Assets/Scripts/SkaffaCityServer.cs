@@ -426,7 +426,15 @@ public class SkaffaCityServer : MonoBehaviour
             while (isRunning)
             {
                 IPEndPoint clientEndPoint = new IPEndPoint(IPAddress.Any, 0);
-                byte[] data = udpServer.Receive(ref clientEndPoint);
+                byte[] data;
+                try
+                {
+                    data = udpServer.Receive(ref clientEndPoint);
+                }
+                catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset)
+                {
+                    continue; // A client that went away answered an earlier send with port unreachable
+                }
                 
                 lock (packetQueueLock)
                 {
