@@ -102,18 +102,14 @@ namespace UnityEngine
             keysDown.Clear();
         }
 
-        /// <summary>Quits as a Unity player does: stops coroutines and invokes, calls OnDestroy on every component,
-        /// lets what OnDestroy started (such as a last web request) run to its end, and empties the scene.</summary>
+        /// <summary>Quits as a Unity player does: stops invokes, calls OnDestroy on every component, ends every coroutine
+        /// where it stands, those OnDestroy started included, aborting what they wait on, and empties the scene.</summary>
         public static void Shutdown()
         {
-            routines.Clear();
             invokes.Clear();
             foreach (var component in Live()) Send(component, "OnDestroy");
-            while (routines.Count > 0)
-            {
-                Thread.Sleep(10);
-                ResumeRoutines();
-            }
+            foreach (var routine in routines) (routine.routine as IDisposable)?.Dispose();
+            routines.Clear();
             lock (components) components.Clear();
             quitting = false;
         }

@@ -845,8 +845,13 @@ public class SkaffaCityServer : MonoBehaviour
         udpServer?.Close();
         udpServer?.Dispose();
         
-        // Unregister from master server
-        StartCoroutine(UnregisterFromMasterServer());
+        // Unregister from master server, waited for here: no coroutine runs once the server object is destroyed
+        var unregister = UnregisterFromMasterServer();
+        while (unregister.MoveNext())
+        {
+            while (unregister.Current is AsyncOperation operation && !operation.isDone)
+                Thread.Sleep(10);
+        }
         
         LogMessage("✅ Server stopped gracefully");
     }
