@@ -1,7 +1,7 @@
 using UnityEngine.Networking;
 
 /// <summary>
-/// Accepts the master server's certificate, self-signed included; used only when allowInsecureConnections is on
+/// Accepts any certificate, self-signed included, without a key check; used only when allowInsecureConnections is on
 /// </summary>
 public class AcceptAllCertificatesSignedWithASpecificKeyPublicKey : CertificateHandler
 {
